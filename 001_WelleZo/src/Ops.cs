@@ -107,7 +107,7 @@ namespace WelleZo
         {
             error = null;
             string tmp = Util.NewTempDir();
-            var r = SevenZip.Extract(path, tmp, null, null, "overwrite", ctx == null ? (Action<double, string>)null : ctx.Progress,
+            var r = SevenZip.Extract(path, tmp, null, null, "overwrite", ctx == null ? (Action<int, string>)null : ctx.Progress,
                                      ctx == null ? (Func<bool>)null : ctx.IsCancelled);
             if (!r.Ok) { error = r.ErrorText; return null; }
             var files = Directory.GetFiles(tmp);
