@@ -61,7 +61,7 @@ namespace WelleZo
                 files = Aggregate(verb, files);
                 if (files == null) return 0;                    // 다른 인스턴스가 받았음
             }
-            files = files.Where(f => File.Exists(f) || Directory.Exists(f)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            files = files.Where(f => File.Exists(f) || Directory.Exists(f)).Select(Path.GetFullPath).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (files.Count == 0 && verb != "/open") return 1;
 
             switch (verb)

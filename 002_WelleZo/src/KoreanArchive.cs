@@ -296,6 +296,7 @@ namespace WelleZo
                             continue;
                         }
                         if (target != null && (target = Target(target, overwrite)) == null) { done += it.Size; continue; }
+                        if (target != null) Directory.CreateDirectory(Path.GetDirectoryName(target));
                         string problem = Decode(fs, a, it, password, target, n =>
                         {
                             if (cancelled != null && cancelled()) throw new OperationCanceledException();
