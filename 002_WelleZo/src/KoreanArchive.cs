@@ -381,7 +381,7 @@ namespace WelleZo
                             advanced(n);
                         }
                     }
-                    catch (Exception e) when (!(e is OperationCanceledException) && !(e is IOException && !(e is EndOfStreamException)))
+                    catch (Exception e) when (!(e is OperationCanceledException))
                     {
                         return "Data Error";
                     }
