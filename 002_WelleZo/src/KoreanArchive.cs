@@ -136,8 +136,8 @@ namespace WelleZo
                 long start = r.BaseStream.Position;
                 // 크기에 앞의 코드 페이지·부모 번호가 들어가는지는 만든 쪽마다 다르다.
                 // 들어간다고 보고 읽되, 그 뒤가 아는 서명이 아니면 이름 길이로 본다.
-                int len = size - (int)(start - (next - size));
-                if (len != size)
+                int prefix = (int)(start - (next - size)), len = size - prefix;
+                if (prefix > 0)
                 {
                     r.BaseStream.Position = start + len;
                     uint after = r.ReadUInt32();
