@@ -96,5 +96,20 @@ namespace WelleZo.Tests
                 Assert.StartsWith("파일 2개, 폴더 2개", status);
             }
         }
+
+        [Fact]
+        public void HashWindowComputesRowsAndKeepsCopyButtonsInside()
+        {
+            string file = H.Write(H.NewDir(), "a.txt", "hash me");
+            using (var f = new HashForm(new[] { file }))
+            {
+                f.Show();
+                var row = H.Find<ListView>(f, l => true).Items[0];
+                for (int i = 0; i < 500 && row.SubItems[2].Text == "계산 중..."; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
+                Assert.Equal(H.Crc(File.ReadAllBytes(file)).ToString("X8"), row.SubItems[2].Text);
+                foreach (var text in new[] { "선택 항목 복사", "모두 복사" })
+                    Assert.InRange(H.Find<Button>(f, b => b.Text == text).Right, f.ClientSize.Width / 2, f.ClientSize.Width);
+            }
+        }
     }
 }

@@ -172,6 +172,7 @@ namespace WelleZo
             var pnl = new Panel
             {
                 Dock = DockStyle.Bottom,
+                Width = ClientSize.Width,
                 Height = 46,
                 Padding = new Padding(8)
             };
