@@ -111,6 +111,7 @@ namespace WelleZo.Tests
         public string Password;             // ZipCrypto
         public bool BadCrc;                 // 블록의 CRC 를 틀리게 적는다
         public int CutPacked;               // 압축 크기를 이만큼 줄여 적는다 (잘린 스트림)
+        public uint Mode;                   // 0 이 아니면 WINDOWS 정보 대신 이 st_mode 의 POSIX 정보
     }
 
     static class Egg
@@ -131,7 +132,8 @@ namespace WelleZo.Tests
                 w.Write(0x0A8590E3u); w.Write(id++); w.Write((long)it.Data.Length);
                 byte[] name = Encoding.UTF8.GetBytes(it.Name + (it.Dir ? "/" : ""));
                 w.Write(0x0A8591ACu); w.Write((byte)0); w.Write((ushort)name.Length); w.Write(name);
-                w.Write(0x2C86950Bu); w.Write((byte)0); w.Write((ushort)9); w.Write(Time.ToFileTime()); w.Write((byte)(it.Dir ? 0x80 : 0x20));
+                if (it.Mode != 0) { w.Write(0x1EE922E5u); w.Write((byte)0); w.Write((ushort)20); w.Write(it.Mode); w.Write(0L); w.Write((long)(Time - new DateTime(1970, 1, 1)).TotalSeconds); }
+                else { w.Write(0x2C86950Bu); w.Write((byte)0); w.Write((ushort)9); w.Write(Time.ToFileTime()); w.Write((byte)(it.Dir ? 0x80 : 0x20)); }
                 if (it.Password != null)
                 {
                     var z = new ZipEncrypt(it.Password);

@@ -22,11 +22,15 @@ namespace WelleZo.Tests
             string egg = Save(Egg.Build(
                 new EggItem { Name = "docs", Dir = true },
                 new EggItem { Name = "docs/readme.txt", Data = Text("deflated text deflated text") },
-                new EggItem { Name = "plain.bin", Data = Text("stored"), Method = 0 }), "a.egg");
+                new EggItem { Name = "plain.bin", Data = Text("stored"), Method = 0 },
+                // 윈도우가 아닌 곳의 알집: WINDOWS 대신 POSIX 정보 (폴더는 S_IFDIR)
+                new EggItem { Name = "자료", Dir = true, Mode = 0x41ED },
+                new EggItem { Name = "자료/메모.txt", Data = Text("메모"), Method = 0, Mode = 0x81A4 }), "a.egg");
 
             var info = SevenZip.ParseList(egg, SevenZip.ListRaw(egg, null).StdOut);
             Assert.Equal("egg", info.Type);
-            Assert.Equal(new[] { "docs", "plain.bin" }, info.TopLevelNames());
+            Assert.Equal(new[] { "docs", "plain.bin", "자료" }, info.TopLevelNames());
+            Assert.Equal(3, info.FileCount);
             var readme = info.FindDir("docs").Children.Single();
             Assert.Equal(@"docs\readme.txt", readme.Path);
             Assert.Equal(27, readme.Size);
@@ -44,6 +48,9 @@ namespace WelleZo.Tests
             // 같은 파일이 있으면 -aou 처럼 이름_1, -aos 처럼 건너뛰기
             Assert.True(SevenZip.Extract(egg, dest, null, null, "rename", null, null).Ok);
             Assert.Equal("stored", File.ReadAllText(Path.Combine(dest, "plain.bin")));
+            string memo = Path.Combine(dest, "자료", "메모.txt");
+            Assert.Equal("메모", File.ReadAllText(memo));
+            Assert.Equal(Egg.Time, File.GetLastWriteTimeUtc(memo));
             Assert.True(File.Exists(Path.Combine(dest, "docs", "readme_1.txt")));
             File.WriteAllText(Path.Combine(dest, "plain.bin"), "mine");
             Assert.True(SevenZip.Extract(egg, dest, null, null, "skip", null, null).Ok);

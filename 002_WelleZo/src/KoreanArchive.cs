@@ -145,13 +145,20 @@ namespace WelleZo
                     r.BaseStream.Position = start;
                 }
                 string name = Encoding.GetEncoding(cp == 0 ? 949 : cp).GetString(r.ReadBytes(len));
+                cur.IsDir |= name.EndsWith("/");
                 cur.Path = Normalize((parent != null ? parent.Path + "\\" : "") + name);
                 next = start + len;
             }
             else if (sig == WindowsSig)
             {
                 cur.Modified = DateTime.FromFileTime(r.ReadInt64());
-                cur.IsDir = (r.ReadByte() & 0x80) != 0;
+                cur.IsDir |= (r.ReadByte() & 0x80) != 0;
+            }
+            else if (sig == PosixSig)
+            {
+                cur.IsDir |= (r.ReadUInt32() & 0xF000) == 0x4000;      // st_mode 의 S_IFDIR
+                r.ReadBytes(8);                                          // uid, gid
+                if (cur.Modified == DateTime.MinValue) cur.Modified = DateTimeOffset.FromUnixTimeSeconds(r.ReadInt64()).LocalDateTime;
             }
             else if (sig == EncryptSig)
             {
