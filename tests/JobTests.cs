@@ -94,6 +94,15 @@ namespace WelleZo.Tests
                 Assert.Equal(new[] { "sub|파일 폴더", "y.md|MD 파일" }, rows);
                 var status = H.Find<StatusStrip>(f, s => true).Items[0].Text;
                 Assert.StartsWith("파일 2개, 폴더 2개", status);
+                var tools = H.Find<ToolStrip>(f, t => !(t is StatusStrip)).Items.Cast<ToolStripItem>();
+                Assert.True(tools.Single(i => i.Text == "추가").Enabled);
+
+                // .tar.gz 는 풀어 둔 임시 tar 를 보여 준다: 고쳐도 원본에 남지 않으므로 읽기 전용
+                H.SevenZ(d, "a", "w.tar", "y.md");
+                H.SevenZ(d, "a", "w.tar.gz", "w.tar");
+                f.LoadArchive(Path.Combine(d, "w.tar.gz"));
+                Assert.False(tools.Single(i => i.Text == "추가").Enabled || tools.Single(i => i.Text == "삭제").Enabled);
+                Assert.Contains("읽기 전용", H.Find<StatusStrip>(f, s => true).Items[1].Text);
             }
         }
 

@@ -145,7 +145,7 @@ namespace WelleZo
             itemMenu.Items.Add("해시 계산", null, (s, e) => HashSelected());
             itemMenu.Opening += (s, e) =>
             {
-                var upd = workPath != null && Util.IsUpdatable(workPath);
+                var upd = workPath != null && Util.IsUpdatable(workPath) && workPath == archivePath;
                 itemMenu.Items[4].Enabled = upd && list.SelectedItems.Count == 1;
                 itemMenu.Items[5].Enabled = upd;
                 if (list.SelectedItems.Count == 0) e.Cancel = true;
@@ -228,7 +228,8 @@ namespace WelleZo
             try
             {
                 using (var s = typeof(MainForm).Assembly.GetManifestResourceStream("logo.png"))
-                    return new Bitmap(s);
+                using (var b = new Bitmap(s))
+                    return new Bitmap(b);
             }
             catch { return Util.AppIcon.ToBitmap(); }
         }
@@ -277,7 +278,7 @@ namespace WelleZo
             split.Visible = loaded;
             pathBar.Visible = loaded;
             btnExtract.Enabled = btnTest.Enabled = btnInfo.Enabled = btnConvert.Enabled = loaded;
-            bool upd = loaded && Util.IsUpdatable(work);
+            bool upd = loaded && Util.IsUpdatable(work) && work == path;   // 풀어 둔 임시 tar 는 고쳐도 원본에 남지 않는다
             btnAdd.Enabled = btnDelete.Enabled = upd;
             Text = loaded ? Path.GetFileName(path) + " - WelleZo" : "WelleZo";
             OnArchiveChanged();
@@ -417,7 +418,7 @@ namespace WelleZo
             if (info.Method.Length > 0) parts.Add(info.Method);
             if (info.Solid) parts.Add("솔리드");
             if (info.AnyEncrypted) parts.Add("🔒 암호");
-            if (!Util.IsUpdatable(workPath)) parts.Add("읽기 전용");
+            if (!Util.IsUpdatable(workPath) || workPath != archivePath) parts.Add("읽기 전용");
             stRight.Text = string.Join("  ·  ", parts);
         }
 
@@ -508,7 +509,7 @@ namespace WelleZo
         private void QuickExtract(ExtractMode mode, string dest)
         {
             if (info == null) return;
-            if (Selected().Count > 0 && dest != null) { ExtractSelectedTo(dest, true); return; }
+            if (Selected().Count > 0) { ExtractSelectedTo(dest ?? Path.GetDirectoryName(archivePath), true); return; }
             Ops.Extract(this, new List<string> { archivePath }, new ExtractOptions
             {
                 Mode = mode, Dest = dest, Password = info.Password, OpenFolder = true, DeleteArchive = false
@@ -588,7 +589,7 @@ namespace WelleZo
         // files 를 지금 보고 있는 폴더에 넣는다.
         private void AddFiles(List<string> files)
         {
-            if (info == null || !Util.IsUpdatable(workPath))
+            if (info == null || !Util.IsUpdatable(workPath) || workPath != archivePath)
             {
                 Util.Error(this, "이 형식은 파일을 추가할 수 없습니다. (7z, zip, tar, wim 만 가능)");
                 return;
@@ -628,6 +629,7 @@ namespace WelleZo
                 if (!r.Ok && !r.Cancelled) c.Errors.Add(r.ErrorText);
             });
             Ops.ShowErrors(this, ctx, "파일 추가");
+            previewDir = thumbDir = null;
             Reload();
         }
 
@@ -645,7 +647,7 @@ namespace WelleZo
         private void DeleteSelected()
         {
             var sel = Selected();
-            if (sel.Count == 0 || info == null || !Util.IsUpdatable(workPath)) return;
+            if (sel.Count == 0 || info == null || !Util.IsUpdatable(workPath) || workPath != archivePath) return;
             if (MessageBox.Show(this, "선택한 " + sel.Count + "개 항목을 압축 파일에서 삭제할까요?\n이 작업은 되돌릴 수 없습니다.",
                     "WelleZo", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             var paths = new List<string>();
@@ -669,7 +671,7 @@ namespace WelleZo
         private void RenameSelected()
         {
             var sel = Selected();
-            if (sel.Count != 1 || !Util.IsUpdatable(workPath)) return;
+            if (sel.Count != 1 || !Util.IsUpdatable(workPath) || workPath != archivePath) return;
             var e = sel[0];
             string name = Prompt("이름 바꾸기", "새 이름:", e.Name);
             if (string.IsNullOrEmpty(name) || name == e.Name) return;
@@ -797,12 +799,12 @@ namespace WelleZo
                 // 압축 파일 하나는 “열기” 로 본다. 열려 있는 것이 있으면 거기에 추가할지 묻는다.
                 if (files.Count == 1 && File.Exists(files[0]) && Util.IsArchive(files[0]))
                 {
-                    if (info == null || !Util.IsUpdatable(workPath)
+                    if (info == null || !Util.IsUpdatable(workPath) || workPath != archivePath
                         || MessageBox.Show(this, "이 압축 파일을 열까요?\n\n[예] 열기   [아니요] 현재 압축 파일에 추가",
                                "WelleZo", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                     { LoadArchive(files[0]); return; }
                 }
-                if (info != null && Util.IsUpdatable(workPath)) AddFiles(files);
+                if (info != null && Util.IsUpdatable(workPath) && workPath == archivePath) AddFiles(files);
                 else Compress(files);
             }));
         }
@@ -1029,7 +1031,8 @@ namespace WelleZo
                 try
                 {
                     using (var ms = new MemoryStream(data))
-                        return new Bitmap(System.Drawing.Image.FromStream(ms));
+                    using (var src = System.Drawing.Image.FromStream(ms))
+                        return new Bitmap(src);
                 }
                 catch { }
             }
@@ -1047,6 +1050,7 @@ namespace WelleZo
             if (count >= 2 && d[0] == 0xFF && d[1] == 0xFE) s = Encoding.Unicode.GetString(d, 2, count - 2);
             else
             {
+                while (count < d.Length && count > 0 && (d[count] & 0xC0) == 0x80) count--;   // UTF-8 글자 중간에서 자르지 않는다
                 int bom = count >= 3 && d[0] == 0xEF && d[1] == 0xBB && d[2] == 0xBF ? 3 : 0;
                 try { s = new UTF8Encoding(false, true).GetString(d, bom, count - bom); }
                 catch (DecoderFallbackException) { s = Encoding.GetEncoding(949).GetString(d, 0, count); }

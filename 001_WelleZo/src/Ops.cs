@@ -92,7 +92,10 @@ namespace WelleZo
             {
                 var pw = ask(wrong);
                 if (pw == null) return false;
-                if (SevenZip.Test(info.FilePath, pw, include, null, cancelled).Ok)
+                var t = SevenZip.Test(info.FilePath, pw, include, null, cancelled);
+                if (t.Cancelled) return false;
+                // 비밀번호 탓이 아닌 실패(손상 등)는 다시 묻지 않는다. 이어지는 작업이 그 오류를 알린다.
+                if (t.Ok || !t.WrongPassword)
                 {
                     info.Password = pw;
                     return true;
@@ -109,9 +112,9 @@ namespace WelleZo
             string tmp = Util.NewTempDir();
             var r = SevenZip.Extract(path, tmp, null, null, "overwrite", ctx == null ? (Action<int, string>)null : ctx.Progress,
                                      ctx == null ? (Func<bool>)null : ctx.IsCancelled);
-            if (!r.Ok) { error = r.ErrorText; return null; }
+            if (!r.Ok) { error = r.ErrorText; try { Directory.Delete(tmp, true); } catch { } return null; }
             var files = Directory.GetFiles(tmp);
-            if (files.Length != 1) { error = "tar 데이터를 찾을 수 없습니다."; return null; }
+            if (files.Length != 1) { error = "tar 데이터를 찾을 수 없습니다."; try { Directory.Delete(tmp, true); } catch { } return null; }
             string tarPath = files[0];
             if (!tarPath.EndsWith(".tar", StringComparison.OrdinalIgnoreCase))
             {
@@ -219,6 +222,7 @@ namespace WelleZo
                     info.Password = pw;
                     r = SevenZip.Extract(srcArchive, stage, pw, null, opt.Overwrite, ctx.Progress, ctx.IsCancelled);
                 }
+                if (srcArchive != archive) try { Directory.Delete(Path.GetDirectoryName(srcArchive), true); } catch { }
                 if (r.Cancelled || ctx.Cancelled) { ctx.Cancelled = true; break; }
                 if (!r.Ok)
                 {
@@ -523,10 +527,11 @@ namespace WelleZo
 
                 string stage = Util.NewTempDir();
                 var r = SevenZip.Extract(src, stage, info.Password, null, "overwrite", c.Progress, c.IsCancelled);
-                if (!r.Ok) { if (!r.Cancelled) c.Errors.Add(r.ErrorText); return; }
+                if (src != archive) try { Directory.Delete(Path.GetDirectoryName(src), true); } catch { }
+                if (!r.Ok) { if (!r.Cancelled) c.Errors.Add(r.ErrorText); try { Directory.Delete(stage, true); } catch { } return; }
 
                 var inputs = Directory.GetFileSystemEntries(stage).ToList();
-                if (inputs.Count == 0) { c.Errors.Add("압축 파일이 비어 있습니다."); return; }
+                if (inputs.Count == 0) { c.Errors.Add("압축 파일이 비어 있습니다."); try { Directory.Delete(stage, true); } catch { } return; }
 
                 opt.Inputs = inputs;
                 opt.Separate = false;

@@ -12,6 +12,7 @@ namespace WelleZo
     internal static class Settings
     {
         private static Dictionary<string, string> values;
+        private static bool unreadable;     // 파일을 읽지 못했으면 저장해서 나머지 설정을 지우지 않는다
         private static string FilePath { get { return Path.Combine(Util.DataDir, "settings.ini"); } }
 
         private static void Load()
@@ -27,12 +28,13 @@ namespace WelleZo
                         if (eq > 0) values[line.Substring(0, eq).Trim()] = line.Substring(eq + 1);
                     }
             }
-            catch { }
+            catch { unreadable = true; }
         }
 
         public static void Save()
         {
             Load();
+            if (unreadable) return;
             try { File.WriteAllLines(FilePath, values.Select(kv => kv.Key + "=" + kv.Value), Encoding.UTF8); }
             catch { }
         }
@@ -99,6 +101,7 @@ namespace WelleZo
         {
             if (string.IsNullOrEmpty(pw) || !Settings.UsePasswordManager) return;
             var list = Load();
+            if (list.Count == 0 && File.Exists(FilePath)) return;      // 읽지 못한 저장소를 이 하나로 덮어쓰지 않는다
             list.Remove(pw);
             list.Insert(0, pw);
             SaveAll(list.Take(200).ToList());
