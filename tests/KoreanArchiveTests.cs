@@ -56,6 +56,13 @@ namespace WelleZo.Tests
             Assert.True(SevenZip.Extract(egg, dest, null, null, "skip", null, null).Ok);
             Assert.Equal("mine", File.ReadAllText(Path.Combine(dest, "plain.bin")));
             Assert.False(File.Exists(Path.Combine(dest, "docs", "readme_2.txt")));
+
+            // 이름의 ".." 는 7-Zip 처럼 버리고 풀 폴더 안에만 쓴다.
+            string up = Save(Egg.Build(new EggItem { Name = "../위.txt", Data = Text("위"), Method = 0 }), "u.egg");
+            string inner = Path.Combine(H.NewDir(), "out");
+            Assert.True(SevenZip.Extract(up, inner, null, null, "overwrite", null, null).Ok);
+            Assert.Equal("위", File.ReadAllText(Path.Combine(inner, "위.txt")));
+            Assert.False(File.Exists(Path.Combine(inner, "..", "위.txt")));
         }
 
         [Fact]

@@ -296,7 +296,9 @@ namespace WelleZo
                     foreach (var it in sel)
                     {
                         if (progress != null) progress((int)(done * 100 / total), it.Path);
-                        string target = dest == null ? null : Path.Combine(dest, it.Path.Replace('\\', Path.DirectorySeparatorChar));
+                        // 7-Zip 처럼 ".." 는 버리고 드라이브의 ':' 는 '_' 로 바꿔 dest 안에만 쓴다.
+                        string target = dest == null ? null : Path.Combine(dest, string.Join(Path.DirectorySeparatorChar.ToString(),
+                            it.Path.Replace(':', '_').Split('\\').Where(s => s != ".." && s != ".")));
                         if (it.IsDir)
                         {
                             if (target != null) Directory.CreateDirectory(target);
@@ -377,7 +379,7 @@ namespace WelleZo
                     var crc = new Crc32();
                     try
                     {
-                        Stream data = Decompressor(b, part);
+                        using (Stream data = Decompressor(b, part))
                         for (long left = b.Size; left > 0; )
                         {
                             int n = data.Read(buf, 0, (int)Math.Min(buf.Length, left));

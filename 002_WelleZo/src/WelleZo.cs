@@ -131,7 +131,7 @@ namespace WelleZo
                 if (File.Exists(inp)) files.Add(inp);
                 else if (Directory.Exists(inp))
                 {
-                    try { files.AddRange(Directory.GetFiles(inp, "*", SearchOption.AllDirectories)); }
+                    try { files.AddRange(FilesIn(inp)); }
                     catch { }
                 }
             }
@@ -279,6 +279,15 @@ namespace WelleZo
             var sb = new StringBuilder(b.Length * 2);
             foreach (var x in b) sb.Append(x.ToString("x2"));
             return sb.ToString();
+        }
+
+        // 폴더 안의 모든 파일. 읽을 수 없는 하위 폴더 하나 때문에 나머지를 잃지 않도록 폴더마다 따로 읽는다.
+        private static IEnumerable<string> FilesIn(string dir)
+        {
+            string[] here, subs;
+            try { here = Directory.GetFiles(dir); subs = Directory.GetDirectories(dir); }
+            catch { return new string[0]; }
+            return here.Concat(subs.SelectMany(FilesIn));
         }
 
         private void Compare()
