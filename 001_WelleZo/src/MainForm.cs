@@ -31,6 +31,8 @@ namespace WelleZo
         private readonly FlowLayoutPanel recentPanel;
         private readonly ContextMenuStrip itemMenu;
         private string archivePath, workPath;   // workPath: 실제로 7-Zip 에 넘기는 작업 경로
+        // 풀어 둔 임시 tar(workPath != archivePath)는 고쳐도 원본에 남지 않으므로 고칠 수 없다.
+        private bool Updatable { get { return workPath != null && workPath == archivePath && Util.IsUpdatable(workPath); } }
         private ArchiveInfo info;
         private string curDir = "";
         private int sortCol;
@@ -145,7 +147,7 @@ namespace WelleZo
             itemMenu.Items.Add("해시 계산", null, (s, e) => HashSelected());
             itemMenu.Opening += (s, e) =>
             {
-                var upd = workPath != null && Util.IsUpdatable(workPath) && workPath == archivePath;
+                var upd = Updatable;
                 itemMenu.Items[4].Enabled = upd && list.SelectedItems.Count == 1;
                 itemMenu.Items[5].Enabled = upd;
                 if (list.SelectedItems.Count == 0) e.Cancel = true;
@@ -278,7 +280,7 @@ namespace WelleZo
             split.Visible = loaded;
             pathBar.Visible = loaded;
             btnExtract.Enabled = btnTest.Enabled = btnInfo.Enabled = btnConvert.Enabled = loaded;
-            bool upd = loaded && Util.IsUpdatable(work) && work == path;   // 풀어 둔 임시 tar 는 고쳐도 원본에 남지 않는다
+            bool upd = loaded && Updatable;
             btnAdd.Enabled = btnDelete.Enabled = upd;
             Text = loaded ? Path.GetFileName(path) + " - WelleZo" : "WelleZo";
             OnArchiveChanged();
@@ -418,7 +420,7 @@ namespace WelleZo
             if (info.Method.Length > 0) parts.Add(info.Method);
             if (info.Solid) parts.Add("솔리드");
             if (info.AnyEncrypted) parts.Add("🔒 암호");
-            if (!Util.IsUpdatable(workPath) || workPath != archivePath) parts.Add("읽기 전용");
+            if (!Updatable) parts.Add("읽기 전용");
             stRight.Text = string.Join("  ·  ", parts);
         }
 
@@ -589,7 +591,7 @@ namespace WelleZo
         // files 를 지금 보고 있는 폴더에 넣는다.
         private void AddFiles(List<string> files)
         {
-            if (info == null || !Util.IsUpdatable(workPath) || workPath != archivePath)
+            if (info == null || !Updatable)
             {
                 Util.Error(this, "이 형식은 파일을 추가할 수 없습니다. (7z, zip, tar, wim 만 가능)");
                 return;
@@ -647,7 +649,7 @@ namespace WelleZo
         private void DeleteSelected()
         {
             var sel = Selected();
-            if (sel.Count == 0 || info == null || !Util.IsUpdatable(workPath) || workPath != archivePath) return;
+            if (sel.Count == 0 || info == null || !Updatable) return;
             if (MessageBox.Show(this, "선택한 " + sel.Count + "개 항목을 압축 파일에서 삭제할까요?\n이 작업은 되돌릴 수 없습니다.",
                     "WelleZo", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             var paths = new List<string>();
@@ -671,7 +673,7 @@ namespace WelleZo
         private void RenameSelected()
         {
             var sel = Selected();
-            if (sel.Count != 1 || !Util.IsUpdatable(workPath) || workPath != archivePath) return;
+            if (sel.Count != 1 || !Updatable) return;
             var e = sel[0];
             string name = Prompt("이름 바꾸기", "새 이름:", e.Name);
             if (string.IsNullOrEmpty(name) || name == e.Name) return;
@@ -799,12 +801,12 @@ namespace WelleZo
                 // 압축 파일 하나는 “열기” 로 본다. 열려 있는 것이 있으면 거기에 추가할지 묻는다.
                 if (files.Count == 1 && File.Exists(files[0]) && Util.IsArchive(files[0]))
                 {
-                    if (info == null || !Util.IsUpdatable(workPath) || workPath != archivePath
+                    if (info == null || !Updatable
                         || MessageBox.Show(this, "이 압축 파일을 열까요?\n\n[예] 열기   [아니요] 현재 압축 파일에 추가",
                                "WelleZo", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                     { LoadArchive(files[0]); return; }
                 }
-                if (info != null && Util.IsUpdatable(workPath) && workPath == archivePath) AddFiles(files);
+                if (info != null && Updatable) AddFiles(files);
                 else Compress(files);
             }));
         }
