@@ -179,9 +179,8 @@ namespace WelleZo
         private static Bitmap Glyph(char c) { return Util.Glyph(c, 30, IconColor); }
         private ToolStripButton Big(string text, char glyph, EventHandler click)
         {
-            var b = new ToolStripButton(text, Glyph(glyph), click)
+            return new ToolStripButton(text, Glyph(glyph), click)
             { TextImageRelation = TextImageRelation.ImageAboveText, AutoSize = true, Padding = new Padding(4, 0, 4, 0) };
-            return b;
         }
 
         private void BuildEmptyPanel(out FlowLayoutPanel recent)
@@ -730,11 +729,10 @@ namespace WelleZo
         private void ConvertArchive()
         {
             if (info == null) return;
-            var opts = new CompressForm(new List<string> { archivePath }, info.Type.ToLowerInvariant() == "7z" ? "zip" : "7z")
-            { Text = "형식 변환 - WelleZo" };
-            using (opts)
+            using (var f = new CompressForm(new List<string> { archivePath }, info.Type.ToLowerInvariant() == "7z" ? "zip" : "7z")
+            { Text = "형식 변환 - WelleZo" })
             {
-                if (opts.ShowDialog(this) == DialogResult.OK) Ops.Convert(this, archivePath, opts.Options);
+                if (f.ShowDialog(this) == DialogResult.OK) Ops.Convert(this, archivePath, f.Options);
             }
         }
 
@@ -1042,7 +1040,7 @@ namespace WelleZo
             int probe = Math.Min(data.Length, 8192);
             bool bin = false;
             for (int i = 0; i < probe; i++) if (data[i] == 0) { bin = true; break; }
-            return bin ? (object)HexDump(data, 0x10000) : DecodeText(data, 1024 * 1024);
+            return bin ? HexDump(data, 0x10000) : DecodeText(data, 1024 * 1024);
         }
 
         private static string DecodeText(byte[] d, int max)
@@ -1151,7 +1149,7 @@ namespace WelleZo
         // 고칠 수 있는 압축 파일을 직접 열었을 때만 편집을 감시한다.
         private void WatchForEdits(ArchiveEntry e, string tmpRoot, string file)
         {
-            if (workPath == null || !Util.IsUpdatable(workPath) || workPath != archivePath) return;
+            if (!Updatable) return;
             watches.Add(new EditWatch(this, e.Path, tmpRoot, file, workPath));
         }
 

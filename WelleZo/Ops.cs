@@ -110,8 +110,8 @@ namespace WelleZo
         {
             error = null;
             string tmp = Util.NewTempDir();
-            var r = SevenZip.Extract(path, tmp, null, null, "overwrite", ctx == null ? (Action<int, string>)null : ctx.Progress,
-                                     ctx == null ? (Func<bool>)null : ctx.IsCancelled);
+            var r = SevenZip.Extract(path, tmp, null, null, "overwrite", ctx == null ? null : ctx.Progress,
+                                     ctx == null ? null : ctx.IsCancelled);
             if (!r.Ok) { error = r.ErrorText; try { Directory.Delete(tmp, true); } catch { } return null; }
             var files = Directory.GetFiles(tmp);
             if (files.Length != 1) { error = "tar 데이터를 찾을 수 없습니다."; try { Directory.Delete(tmp, true); } catch { } return null; }
@@ -457,8 +457,7 @@ namespace WelleZo
             {
                 try
                 {
-                    if (Directory.Exists(p)) Util.RecycleFile(p);
-                    else if (File.Exists(p)) Util.RecycleFile(p);
+                    if (Directory.Exists(p) || File.Exists(p)) Util.RecycleFile(p);
                 }
                 catch { }
             }

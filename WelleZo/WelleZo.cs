@@ -248,8 +248,8 @@ namespace WelleZo
         {
             using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1024 * 1024))
             using (var md5 = MD5.Create())
-            using (var sha1 = System.Security.Cryptography.SHA1.Create())
-            using (var sha256 = System.Security.Cryptography.SHA256.Create())
+            using (var sha1 = SHA1.Create())
+            using (var sha256 = SHA256.Create())
             {
                 var crc = new Crc32();
                 byte[] buf = new byte[1024 * 1024];
